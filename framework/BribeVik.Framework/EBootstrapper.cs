@@ -24,7 +24,7 @@ public sealed class EBootstrapper : IDisposable
     {
         var options = new EBootstrapperOptions();
         optionsAction(options);
-        return new EBootstrapper(typeof(TStartupModule), options.IocManager ?? new IocManager());
+        return new EBootstrapper(typeof(TStartupModule), options.IocManager);
     }
 
     public void Initialize()

@@ -1,11 +1,11 @@
 namespace BribeVik.Framework;
 
 /// <summary>
-/// Runs an action once when disposed; scopes use it to put the previous value back.
+/// Runs an action when disposed; scopes use it to put the previous value back.
 /// </summary>
 internal sealed class EDisposeAction : IDisposable
 {
-    private Action? _action;
+    private readonly Action _action;
 
     public EDisposeAction(Action action)
     {
@@ -14,6 +14,6 @@ internal sealed class EDisposeAction : IDisposable
 
     public void Dispose()
     {
-        Interlocked.Exchange(ref _action, null)?.Invoke();
+        _action();
     }
 }

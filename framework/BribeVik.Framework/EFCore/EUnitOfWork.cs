@@ -10,12 +10,12 @@ public sealed class EUnitOfWork : IUnitOfWorkCompleteHandle
 {
     private readonly Dictionary<Type, DbContext> _dbContexts = new Dictionary<Type, DbContext>();
     private readonly IDbContextResolver _dbContextResolver;
-    private readonly IDisposable _restoreOuter;
+    private readonly Action _restoreOuter;
 
     public EUnitOfWork(IDbContextResolver dbContextResolver, Action restoreOuter)
     {
         _dbContextResolver = dbContextResolver;
-        _restoreOuter = new EDisposeAction(restoreOuter);
+        _restoreOuter = restoreOuter;
     }
 
     /// <summary>The context of this unit of work that holds the entity type, made on first use.</summary>
@@ -54,6 +54,6 @@ public sealed class EUnitOfWork : IUnitOfWorkCompleteHandle
             context.Dispose();
         }
 
-        _restoreOuter.Dispose();
+        _restoreOuter();
     }
 }
