@@ -48,68 +48,68 @@ public sealed class ETestHost : IDisposable
         List<Assembly> assemblies = options.Assemblies;
 
         // EConfig 是进程级静态：两个宿主会互相覆盖彼此的连接串。禁止叠加，一个宿主结束前不能开第二个。
-        if (_activeHostCount > 0)
+        if (Interlocked.Increment(ref _activeHostCount) > 1)
         {
+            Interlocked.Decrement(ref _activeHostCount);
             throw new EException("已有一个测试宿主在运行：框架配置 EConfig 是进程级静态，同时存在两个宿主会互相覆盖连接串。请用 using 包住宿主，并在建下一个之前释放掉当前宿主。");
-        }
-
-        _activeHostCount++;
-
-        _iocManager = new IocManager();
-        // This override must be undone on every exit path; both Dispose and the failure path below
-        // do this.
-        _resolverOverride = Dependency.IocManager.UseResolver(_iocManager);
-
-        Type startupModuleType = options.StartupModuleType;
-        Dictionary<Type, List<object>> seeds = options.Seeds;
-
-        // 只发现宿主声明的那批程序集，不混入测试工程里别的程序集。
-        var finder = new ETestAssemblyFinder(assemblies);
-        _iocManager.IocContainer.Register(
-            Component.For<IAssemblyFinder>().Instance(finder),
-            Component.For<ITypeFinder>().Instance(new ETestTypeFinder(finder, assemblies, startupModuleType)));
-
-        foreach (Assembly assembly in assemblies)
-        {
-            _iocManager.RegisterAssemblyByConvention(assembly);
-        }
-
-        // 给每个 DbContext 备一个临时 SQLite 文件，并以命名连接串配置段写进 EConfig。
-        // 在启动之前换掉 EConfig，启动期读到的就是临时库的连接串。
-        var databaseStrings = new Dictionary<string, string?>();
-        foreach (Type dbContextType in FindDbContextTypes(assemblies))
-        {
-            // A new GUID for each context and each host keeps the database files of separate runs
-            // apart.
-            string databasePath = Path.Combine(Path.GetTempPath(), $"bribevik_test_{Guid.NewGuid():N}.db");
-            _databasePaths[dbContextType] = databasePath;
-
-            // A context type without a connection name gets no configuration entry. It still gets
-            // a temp file and a configurer below.
-            string? connectionName = Config.EConnectionStringNameAttribute.GetName(dbContextType);
-            if (!string.IsNullOrWhiteSpace(connectionName))
-            {
-                databaseStrings[$"ConnectionStrings:{connectionName}:ConnectionString"] = $"Data Source={databasePath}";
-                databaseStrings[$"ConnectionStrings:{connectionName}:Provider"] = "Sqlite";
-            }
         }
 
         // Kept so that Dispose and the failure path can put the process-wide configuration back.
         _originalConfiguration = Config.EConfig.Configuration;
-        Config.EConfig.UseConfiguration(new Microsoft.Extensions.Configuration.ConfigurationBuilder()
-            .AddInMemoryCollection(databaseStrings)
-            .Build());
-
-        // 启动模块类型到运行时才知道，只能反射调用泛型的 Create。
-        MethodInfo create = typeof(EBootstrapper).GetMethod(nameof(EBootstrapper.Create))!
-            .MakeGenericMethod(startupModuleType);
-        _bootstrapper = (EBootstrapper)create.Invoke(null, new object[]
-        {
-            new Action<EBootstrapperOptions>(bo => bo.IocManager = _iocManager)
-        })!;
 
         try
         {
+            _iocManager = new IocManager();
+            // This override must be undone on every exit path; both Dispose and the failure path below
+            // do this.
+            _resolverOverride = Dependency.IocManager.UseResolver(_iocManager);
+
+            Type startupModuleType = options.StartupModuleType;
+            Dictionary<Type, List<object>> seeds = options.Seeds;
+
+            // 只发现宿主声明的那批程序集，不混入测试工程里别的程序集。
+            var finder = new ETestAssemblyFinder(assemblies);
+            _iocManager.IocContainer.Register(
+                Component.For<IAssemblyFinder>().Instance(finder),
+                Component.For<ITypeFinder>().Instance(new ETestTypeFinder(finder, assemblies, startupModuleType)));
+
+            foreach (Assembly assembly in assemblies)
+            {
+                _iocManager.RegisterAssemblyByConvention(assembly);
+            }
+
+            // 给每个 DbContext 备一个临时 SQLite 文件，并以命名连接串配置段写进 EConfig。
+            // 在启动之前换掉 EConfig，启动期读到的就是临时库的连接串。
+            var databaseStrings = new Dictionary<string, string?>();
+            foreach (Type dbContextType in FindDbContextTypes(assemblies))
+            {
+                // A new GUID for each context and each host keeps the database files of separate runs
+                // apart.
+                string databasePath = Path.Combine(Path.GetTempPath(), $"bribevik_test_{Guid.NewGuid():N}.db");
+                _databasePaths[dbContextType] = databasePath;
+
+                // A context type without a connection name gets no configuration entry. It still gets
+                // a temp file and a configurer below.
+                string? connectionName = Config.EConnectionStringNameAttribute.GetName(dbContextType);
+                if (!string.IsNullOrWhiteSpace(connectionName))
+                {
+                    databaseStrings[$"ConnectionStrings:{connectionName}:ConnectionString"] = $"Data Source={databasePath}";
+                    databaseStrings[$"ConnectionStrings:{connectionName}:Provider"] = "Sqlite";
+                }
+            }
+
+            Config.EConfig.UseConfiguration(new Microsoft.Extensions.Configuration.ConfigurationBuilder()
+                .AddInMemoryCollection(databaseStrings)
+                .Build());
+
+            // 启动模块类型到运行时才知道，只能反射调用泛型的 Create。
+            MethodInfo create = typeof(EBootstrapper).GetMethod(nameof(EBootstrapper.Create))!
+                .MakeGenericMethod(startupModuleType);
+            _bootstrapper = (EBootstrapper)create.Invoke(null, new object[]
+            {
+                new Action<EBootstrapperOptions>(bo => bo.IocManager = _iocManager)
+            })!;
+
             // Order matters. Extra services are registered after Initialize, the temp SQLite
             // configurers go in before any context is created, and the schema exists before any
             // seed is written.
@@ -130,12 +130,12 @@ public sealed class ETestHost : IDisposable
             // The constructor failed, so no Dispose will follow. Everything is undone here, then
             // the original exception is rethrown. Errors from disposing the bootstrapper are
             // swallowed so they cannot replace that exception.
-            _activeHostCount--;
-            _resolverOverride.Dispose();
+            Interlocked.Decrement(ref _activeHostCount);
+            _resolverOverride?.Dispose();
 
             try
             {
-                ((IDisposable)this._bootstrapper).Dispose();
+                ((IDisposable?)this._bootstrapper)?.Dispose();
             }
             catch
             {
@@ -258,7 +258,7 @@ public sealed class ETestHost : IDisposable
         }
 
         _disposed = true;
-        _activeHostCount--;
+        Interlocked.Decrement(ref _activeHostCount);
 
         _resolverOverride.Dispose();
 

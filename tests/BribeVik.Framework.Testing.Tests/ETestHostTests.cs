@@ -1,3 +1,4 @@
+using System.Reflection;
 using BribeVik.Framework.Config;
 using BribeVik.Framework.Contexts;
 using BribeVik.Framework.Dependency;
@@ -42,6 +43,21 @@ public class ETestHostTests
         Assert.False(File.Exists(path));
         Assert.Same(configuration, EConfig.Configuration);
         Assert.Null(IocManager.Current);
+        using (BuildShopHost())
+        {
+        }
+    }
+
+    [Fact]
+    public void Host_whose_assembly_cannot_load_its_types_fails_and_frees_the_host()
+    {
+        var configuration = EConfig.Configuration;
+        var builder = ETestHost.For<ShopDbContext>().WithStartupModule<ShopModule>().WithAssemblies(new UnloadableAssembly());
+
+        Assert.Throws<ReflectionTypeLoadException>(() => builder.Build());
+
+        Assert.Null(IocManager.Current);
+        Assert.Same(configuration, EConfig.Configuration);
         using (BuildShopHost())
         {
         }
@@ -137,5 +153,18 @@ public class ETestHostTests
         using ETestHost host = BuildShopHost();
 
         Assert.Throws<EException>(() => host.Resolve<IDbContextResolver>().Resolve<EDbContext>(string.Empty, null, typeof(OrderDto)));
+    }
+
+    private sealed class UnloadableAssembly : Assembly
+    {
+        public override Type[] GetTypes()
+        {
+            throw new ReflectionTypeLoadException(Type.EmptyTypes, new Exception?[] { new FileNotFoundException() });
+        }
+
+        public override Type[] GetExportedTypes()
+        {
+            return GetTypes();
+        }
     }
 }
