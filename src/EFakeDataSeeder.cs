@@ -193,7 +193,7 @@ public static class EFakeDataSeeder
         // the current maximum. Keys 5, 0, 0 become 5, 6, 7; keys 0, 0, 0 become 1, 2, 3.
         List<object?> existing = entities
             .Where(e => e != null)
-            .Select(e => (object?)property.GetValue(e))
+            .Select(e => property.GetValue(e))
             .Where(v => v != null && !EntityHelper.IsDefaultPrimaryKeyValue(v))
             .ToList();
 

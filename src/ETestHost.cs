@@ -135,7 +135,7 @@ public sealed class ETestHost : IDisposable
 
             try
             {
-                ((IDisposable?)this._bootstrapper)?.Dispose();
+                this._bootstrapper?.Dispose();
             }
             catch
             {
@@ -264,7 +264,7 @@ public sealed class ETestHost : IDisposable
 
         try
         {
-            ((IDisposable)this._bootstrapper).Dispose();
+            this._bootstrapper.Dispose();
         }
         finally
         {
