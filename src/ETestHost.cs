@@ -36,7 +36,7 @@ public sealed class ETestHost : IDisposable
     private readonly Dictionary<Type, string> _databasePaths;
     private readonly bool _keepOnFailure;
     private readonly Action<EApplicationContext>? _contextInitializer;
-    private readonly Microsoft.Extensions.Configuration.IConfiguration _originalConfiguration;
+    private readonly IConfiguration _originalConfiguration;
     private bool _disposed;
 
     internal ETestHost(ETestHostOptions options)
@@ -98,7 +98,7 @@ public sealed class ETestHost : IDisposable
                 }
             }
 
-            Config.EConfig.UseConfiguration(new Microsoft.Extensions.Configuration.ConfigurationBuilder()
+            Config.EConfig.UseConfiguration(new ConfigurationBuilder()
                 .AddInMemoryCollection(databaseStrings)
                 .Build());
 
