@@ -32,8 +32,7 @@ public static class EFakeDataSeeder
             return new List<TEntity>();
         }
 
-        List<TEntity>? entities = JsonSerializer.Deserialize<List<TEntity>>(ApplyPlaceholders(json), CreateOptions());
-        List<TEntity> result = entities ?? new List<TEntity>();
+        List<TEntity> result = JsonSerializer.Deserialize<List<TEntity>>(ApplyPlaceholders(json), CreateOptions()) ?? new List<TEntity>();
 
         // 测试数据里没有“下一个 id 是几”的问题，逐条指派即可，只有主键还是默认值的才补。
         FillPrimaryKeys(result);

@@ -65,7 +65,6 @@ public sealed class ETestHost : IDisposable
             _resolverOverride = Dependency.IocManager.UseResolver(_iocManager);
 
             Type startupModuleType = options.StartupModuleType;
-            Dictionary<Type, List<object>> seeds = options.Seeds;
 
             // 只发现宿主声明的那批程序集，不混入测试工程里别的程序集。
             var finder = new ETestAssemblyFinder(assemblies);
@@ -123,7 +122,7 @@ public sealed class ETestHost : IDisposable
             RegisterTempSqliteConfigurers();
 
             EnsureCreated();
-            ApplySeeds(seeds);
+            ApplySeeds(options.Seeds);
         }
         catch
         {
